@@ -1,5 +1,5 @@
 using System.ComponentModel;
-using Mcz.Licensing;
+using Obrenix.Licensing;
 using ModelContextProtocol;
 using ModelContextProtocol.Server;
 
