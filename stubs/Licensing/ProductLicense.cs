@@ -1,5 +1,6 @@
 // Stand-in for the maker's licensing library, which can't be had here. It keeps a 30-day free
 // trial from the day the first Check(true) records, and verifies no key: every install is refused.
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -9,8 +10,10 @@ public sealed class ProductLicense
 {
     private const int TrialDays = 30;
 
+    /// <summary>Holds the trial's first day, under the user's local application data folder.</summary>
     private static string TrialFile => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "GitMcp", "trial-start");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
+        "GitMcp", "trial-start");
 
     public ProductLicenseStatus Check(bool startTrial)
     {
@@ -18,11 +21,12 @@ public sealed class ProductLicense
         if (startTrial && !File.Exists(TrialFile))
         {
             Directory.CreateDirectory(Path.GetDirectoryName(TrialFile)!);
-            File.WriteAllText(TrialFile, today.ToString("yyyy-MM-dd"));
+            File.WriteAllText(TrialFile, today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
         }
         // A missing trial counts from today; an unreadable or future first day ends it.
         var used = !File.Exists(TrialFile) ? 0
-            : DateTime.TryParseExact(File.ReadAllText(TrialFile).Trim(), "yyyy-MM-dd", null, default, out var first) ? (today - first).Days
+            : DateTime.TryParseExact(File.ReadAllText(TrialFile).Trim(), "yyyy-MM-dd", CultureInfo.InvariantCulture,
+                DateTimeStyles.None, out var first) ? (today - first).Days
             : -1;
         var allowed = used >= 0 && used < TrialDays;
         var domain = Environment.UserDomainName;

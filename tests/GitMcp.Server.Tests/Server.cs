@@ -27,6 +27,8 @@ public sealed class Server : IAsyncDisposable
             Command = "dotnet",
             Arguments = [Dll, .. args],
             EnvironmentVariables = Environment(server.Home),
+            // The client waits this long for the server to go before it ends it; the tests are done by then.
+            ShutdownTimeout = TimeSpan.Zero,
         }));
         return server;
     }
