@@ -19,8 +19,7 @@ public sealed class GitService(GitMcpOptions options)
         OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
 
     /// <summary>One lock a repository, keyed by its root folder (or by a label such as &lt;global-config&gt;).</summary>
-    private readonly ConcurrentDictionary<string, AsyncReaderWriterLock> _locks =
-        new(OperatingSystem.IsWindows() ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, AsyncReaderWriterLock> _locks = new(StringComparer.FromComparison(PathComparison));
 
     /// <summary>
     /// The full form of an absolute path. A blank or relative path is refused, and so is a path

@@ -18,14 +18,15 @@ public sealed class ProductLicense
     public ProductLicenseStatus Check(bool startTrial)
     {
         var today = DateTime.UtcNow.Date;
-        if (startTrial && !File.Exists(TrialFile))
+        var file = TrialFile;
+        if (startTrial && !File.Exists(file))
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(TrialFile)!);
-            File.WriteAllText(TrialFile, today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+            File.WriteAllText(file, today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
         }
         // A missing trial counts from today; an unreadable or future first day ends it.
-        var used = !File.Exists(TrialFile) ? 0
-            : DateTime.TryParseExact(File.ReadAllText(TrialFile).Trim(), "yyyy-MM-dd", CultureInfo.InvariantCulture,
+        var used = !File.Exists(file) ? 0
+            : DateTime.TryParseExact(File.ReadAllText(file).Trim(), "yyyy-MM-dd", CultureInfo.InvariantCulture,
                 DateTimeStyles.None, out var first) ? (today - first).Days
             : -1;
         var allowed = used >= 0 && used < TrialDays;

@@ -90,24 +90,22 @@ public sealed class Server : IAsyncDisposable
     }
 
     /// <summary>Runs git directly, to look at a repository after a tool changed it.</summary>
-    public static string Git(string repo, params string[] args)
-    {
-        var start = new ProcessStartInfo("git") { WorkingDirectory = repo, RedirectStandardOutput = true };
-        foreach (var arg in args) start.ArgumentList.Add(arg);
-        using var process = Process.Start(start)!;
-        var output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        return output.Trim();
-    }
+    public static string Git(string repo, params string[] args) =>
+        Run(new ProcessStartInfo("git") { WorkingDirectory = repo }, args).Output.Trim();
 
     /// <summary>Runs the server's command line with this HOME and returns its exit code and output.</summary>
     public (int ExitCode, string Output) RunCommandLine(params string[] args)
     {
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-        start.ArgumentList.Add(Dll);
-        foreach (var arg in args) start.ArgumentList.Add(arg);
+        var start = new ProcessStartInfo("dotnet");
         foreach (var (key, value) in Environment(Home))
             if (value is null) start.Environment.Remove(key); else start.Environment[key] = value;
+        return Run(start, [Dll, .. args]);
+    }
+
+    private static (int ExitCode, string Output) Run(ProcessStartInfo start, IEnumerable<string> args)
+    {
+        start.RedirectStandardOutput = true;
+        foreach (var arg in args) start.ArgumentList.Add(arg);
         using var process = Process.Start(start)!;
         var output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
