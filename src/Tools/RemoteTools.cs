@@ -11,7 +11,7 @@ public sealed class RemoteTools(GitService git)
     [McpServerTool(Name = "git_fetch", Destructive = false, OpenWorld = true), Description("Download objects and refs from a remote without changing local branches (git fetch).")]
     public Task<string> Fetch(
         [Description(RepositoryTools.RepoDescription)] string repoPath,
-        [Description("Remote name. Default: the branch's upstream remote, usually origin.")] string? remote = null,
+        [Description("Remote name. Default: the branch's upstream remote, usually origin; origin when refspecs are given.")] string? remote = null,
         [Description("Refspecs or branch names to fetch.")] string[]? refspecs = null,
         [Description("Fetch all remotes (--all).")] bool all = false,
         [Description("Remove remote-tracking refs that no longer exist on the remote (--prune).")] bool prune = false,
@@ -19,6 +19,9 @@ public sealed class RemoteTools(GitService git)
         [Description("Limit history depth (--depth).")] int? depth = null,
         CancellationToken ct = default)
     {
+        // Git takes the first positional argument for the remote, so refspecs need one before them.
+        if (refspecs is { Length: > 0 } && string.IsNullOrWhiteSpace(remote))
+            remote = "origin";
         var args = new GitArgs("fetch").Flag(all, "--all").Flag(prune, "--prune").Flag(tags, "--tags").Opt("--depth", depth);
         // Remote and refspecs are dropped with --all even when passed, since git rejects the
         // combination.
@@ -53,7 +56,7 @@ public sealed class RemoteTools(GitService git)
     [McpServerTool(Name = "git_push", Destructive = true, OpenWorld = true), Description("Upload local commits to a remote (git push). Also deletes remote branches/tags with delete.")]
     public Task<string> Push(
         [Description(RepositoryTools.RepoDescription)] string repoPath,
-        [Description("Remote name. Default: the upstream remote, usually origin.")] string? remote = null,
+        [Description("Remote name. Default: the upstream remote, usually origin; origin when refspecs are given.")] string? remote = null,
         [Description("Branches, tags or refspecs (src:dst) to push. Default: the current branch's push target.")] string[]? refspecs = null,
         [Description("Set the pushed branch as upstream (-u).")] bool setUpstream = false,
         [Description("Overwrite remote history only if it is what we last fetched (--force-with-lease).")] bool forceWithLease = false,
@@ -63,10 +66,10 @@ public sealed class RemoteTools(GitService git)
         [Description("Show what would be pushed without pushing (--dry-run).")] bool dryRun = false,
         CancellationToken ct = default)
     {
-        // Defaulting to origin gives -u and --delete the remote name that must come before the
-        // refspecs.
-        if ((setUpstream || delete) && string.IsNullOrWhiteSpace(remote))
-            remote = "origin"; // -u/--delete without a name is a usage error.
+        // Defaulting to origin gives refspecs, -u and --delete the remote name that must come
+        // before the refspecs.
+        if ((setUpstream || delete || refspecs is { Length: > 0 }) && string.IsNullOrWhiteSpace(remote))
+            remote = "origin"; // Else -u/--delete is a usage error and git takes the first refspec for the remote.
         // The check runs after the origin default so a delete always has both a remote and
         // something to delete.
         if (delete && (refspecs is null || refspecs.Length == 0))

@@ -233,6 +233,12 @@ public class GitToolsTests
         await server.CallAsync("git_pull", new { repoPath = repo });
         Assert.Equal(Server.Git(other, "rev-parse", "HEAD"), Server.Git(repo, "rev-parse", "HEAD"));
 
+        // Refspecs without a remote: the first refspec must not be taken for the remote.
+        await server.CommitFileAsync(repo, "c.txt", "c\n", "third");
+        await server.CallAsync("git_push", new { repoPath = repo, refspecs = new[] { "main" } });
+        await server.CallAsync("git_fetch", new { repoPath = other, refspecs = new[] { "main" } });
+        Assert.Equal(Server.Git(repo, "rev-parse", "HEAD"), Server.Git(other, "rev-parse", "origin/main"));
+
         await server.CallAsync("git_remote_remove", new { repoPath = repo, name = "origin" });
         Assert.Equal("(done, no output)", await server.CallAsync("git_remote_list", new { repoPath = repo }));
     }
