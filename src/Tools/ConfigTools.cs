@@ -38,7 +38,7 @@ public sealed class ConfigTools(GitService git)
         [Description("Config key, e.g. user.email.")] string key,
         [Description("Value to set. Ignored with unset.")] string? value = null,
         [Description(ConfigRepoDescription)] string? repoPath = null,
-        [Description("local (default, needs repoPath), global (user), system, or worktree.")] string scope = "local",
+        [Description(ScopeDescription)] string scope = "local",
         [Description("Remove the key instead (--unset).")] bool unset = false,
         CancellationToken ct = default)
     {
