@@ -66,10 +66,10 @@ public sealed class RemoteTools(GitService git)
         [Description("Show what would be pushed without pushing (--dry-run).")] bool dryRun = false,
         CancellationToken ct = default)
     {
-        // Defaulting to origin gives refspecs, -u and --delete the remote name that must come
-        // before the refspecs.
-        if ((setUpstream || delete || refspecs is { Length: > 0 }) && string.IsNullOrWhiteSpace(remote))
-            remote = "origin"; // Else -u/--delete is a usage error and git takes the first refspec for the remote.
+        // Defaulting to origin gives refspecs (and so --delete) and -u the remote name that must
+        // come before the refspecs.
+        if ((setUpstream || refspecs is { Length: > 0 }) && string.IsNullOrWhiteSpace(remote))
+            remote = "origin"; // Else -u is a usage error and git takes the first refspec for the remote.
         // The check runs after the origin default so a delete always has both a remote and
         // something to delete.
         if (delete && (refspecs is null || refspecs.Length == 0))
